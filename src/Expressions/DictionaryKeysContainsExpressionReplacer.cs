@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using MongoDB.Bson.Serialization;
 
 namespace NationalInstruments.Skyline.DataStore.Expressions
 {
@@ -61,14 +61,15 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
                 return false;
             }
 
-            // Only the static Enumerable.Contains form has two arguments; an instance Contains on
-            // the keys collection is left alone.
-            if (node.Arguments.Count != 2)
+            // The static Enumerable.Contains form takes the keys as its first argument; the keys
+            // collection's own Contains, which newer frameworks bind to, has them as its object.
+            IList<Expression> arguments = node.Object == null ? node.Arguments : node.Arguments.Prepend(node.Object).ToList();
+            if (arguments.Count != 2)
             {
                 return false;
             }
 
-            Expression keysExpression = node.Arguments[0];
+            Expression keysExpression = arguments[0];
             if (keysExpression.NodeType != ExpressionType.MemberAccess)
             {
                 return false;
@@ -88,7 +89,7 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             }
 
             member = memberExpression.Expression;
-            constant = node.Arguments[1];
+            constant = arguments[1];
 
             // A key argument of another type, such as a boxed or converted value, leaves the node
             // unchanged.

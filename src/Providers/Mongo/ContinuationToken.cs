@@ -109,7 +109,8 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             else
             {
                 var encodedValue = segments.Item1;
-                nonNullOrValue = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, encodedValue)
+                // Descending order places nulls last, so they follow every non-null value.
+                nonNullOrValue = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, encodedValue) | Builders<TDoc>.Filter.Eq(fieldSelector, default(string))
                                           : Builders<TDoc>.Filter.Gt(fieldSelector, encodedValue);
                 var isValueAndNullOrValue = Builders<TDoc>.Filter.Eq(fieldSelector, encodedValue) & isNullOrValue;
                 return nonNullOrValue | isValueAndNullOrValue;

@@ -395,7 +395,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
       if (projection != null)
       {
-        var selectedResult = result.Select(projection);
+        var selectedResult = (IMongoQueryable<object>)Core.DynamicQueryableExtensions.Select(result, projection, p => Expression.Lambda(Expression.Convert(p.Body, typeof(object)), p.Parameters));
         return await this.ExecutePagedQuery(selectedResult, paginationQuery);
       }
       else

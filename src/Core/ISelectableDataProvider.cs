@@ -1,0 +1,9 @@
+namespace NationalInstruments.Skyline.DataStore.Core
+{
+    /// <summary>
+    /// Write operations together with typed projections.
+    /// </summary>
+    public interface ISelectableDataProvider<T> : IDataProvider<T>, ISelectableReadOnlyDataProvider<T>
+    {
+    }
+}
