@@ -71,12 +71,12 @@ function applyUpdate(doc, u) {
 }
 
 function upsertDocument(filter, u) {
-  const base = {};
-  const eq = equalityFields(filter);
+  const { _id, ...eq } = equalityFields(filter);
+  const base = _id === undefined ? {} : { _id };
   if (Object.keys(eq).length) update(base, { $set: eq });
-  const doc = Array.isArray(u) || isOperatorDoc(u) ? applyUpdate(base, u) : { _id: base._id, ...u };
-  if (doc._id === undefined) return { _id: new ObjectId(), ...doc };
-  return { _id: doc._id, ...doc };
+  const doc = Array.isArray(u) || isOperatorDoc(u) ? applyUpdate(base, u) : { _id, ...u };
+  const { _id: id = new ObjectId(), ...fields } = doc;
+  return { _id: id, ...fields };
 }
 
 function cursorReply(ns, batch) {
