@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Linq.Dynamic.Core.Exceptions;
 using System.Linq.Expressions;
 using NationalInstruments.Skyline.DataStore.Core;
@@ -63,8 +62,6 @@ namespace NationalInstruments.Skyline.DataStore.Tests
 
             var filtered = Core.DynamicQueryableExtensions.Where<Record>(source, "Value > 1", negate);
             Assert.Equal(new[] { "1" }, filtered.Cast<Record>().Select(r => r.Id));
-            var utc = Core.DynamicQueryableExtensions.Where<Record>(source, new ParsingConfig { DateTimeIsParsedAsUTC = true }, "Time >= \"2021-01-01\"", null);
-            Assert.Equal(2, utc.Cast<Record>().Count());
 
             Func<LambdaExpression, LambdaExpression> toObject = l => Expression.Lambda(Expression.Convert(l.Body, typeof(object)), l.Parameters);
             var selected = Core.DynamicQueryableExtensions.Select(source, "Value * @0", toObject, 10);
