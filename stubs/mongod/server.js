@@ -202,13 +202,8 @@ const commands = {
   dropIndexes(cmd, db) {
     const coll = collection(db, cmd.dropIndexes);
     const before = coll.indexes.length;
-    if (cmd.index === '*') {
-      coll.indexes = coll.indexes.slice(0, 1);
-    } else {
-      const match = (i) => (typeof cmd.index === 'string' ? i.name === cmd.index : EJSON.stringify(i.key) === EJSON.stringify(cmd.index));
-      if (!coll.indexes.some(match)) throw new CommandError(27, 'IndexNotFound', `index not found: ${EJSON.stringify(cmd.index)}`);
-      coll.indexes = coll.indexes.filter((i) => !match(i));
-    }
+    if (!coll.indexes.some((i) => i.name === cmd.index)) throw new CommandError(27, 'IndexNotFound', `index not found with name [${cmd.index}]`);
+    coll.indexes = coll.indexes.filter((i) => i.name !== cmd.index);
     return { nIndexesWas: before, ok: 1 };
   },
 
@@ -255,7 +250,7 @@ function readDocument(buf, offset) {
 }
 
 function handleQuery(msg, requestId) {
-  let offset = 20;
+  const offset = 20;
   const nameEnd = msg.indexOf(0, offset);
   const fullName = msg.toString('utf8', offset, nameEnd);
   const [query] = readDocument(msg, nameEnd + 9);
