@@ -81,12 +81,16 @@ namespace NationalInstruments.Skyline.DataStore.Tests
 
             // Name is readable by 1 and 2, Value by 2 and 3: only record 2 may read both.
             Assert.Equal(new[] { "2" }, Ids(checkedFilter));
+
+            // A member read inside a nested lambda is checked too: Tags falls back to {3}, which may not read Name.
+            Expression<Func<Record, bool>> nested = x => x.Name == "a" || x.Tags.Any(t => t.Key != x.Name);
+            Assert.Equal(new[] { "1" }, Ids(QueryFilterPolicyChecksInserter.InsertPolicyChecksInFilter(nested, Rights(), x => x.Id)));
         }
 
         [Fact]
         public void PolicyChecksFallBackToTheDefaultSetForMembersWithNoPolicy()
         {
-            Expression<Func<Record, bool>> filter = x => x.Time > DateTime.MinValue || x.Name == "a";
+            Expression<Func<Record, bool>> filter = x => x.Time < DateTime.UtcNow || x.Name == "a";
 
             var checkedFilter = QueryFilterPolicyChecksInserter.InsertPolicyChecksInFilter(filter, Rights(), x => x.Id);
 
@@ -105,8 +109,13 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             Assert.Equal(new[] { "Label", "Value", "K" }, visitor.Checks.Keys);
             Assert.Equal(new[] { "1", "2" }, visitor.Checks["Label"]);
             Assert.Equal(new[] { "2", "3" }, visitor.Checks["Value"]);
-            // An indexer is looked up by its key text, which has no policy here.
+            // An indexer on a member is looked up by that member, Tags, which has no policy here.
             Assert.Equal(new[] { "3" }, visitor.Checks["K"]);
+
+            // An indexer on the record itself is looked up by its key.
+            var byKey = new QueryProjectionPolicyVisitor<Record>(Rights());
+            byKey.Execute(FilterExpressionParser.Parse(typeof(Dictionary<string, object>), null, "new (it[\"Name\"] as Label)"));
+            Assert.Equal(new[] { "1", "2" }, byKey.Checks["Label"]);
         }
 
         [Fact]
@@ -120,6 +129,10 @@ namespace NationalInstruments.Skyline.DataStore.Tests
 
             var reversed = MemberEqualsToValueExpression.FromLinqExpression<Record, string>(x => "n" == x.Name, x => x.Name);
             Assert.Equal(("Name", "n"), (reversed.MemberName, reversed.Value));
+
+            // An enum member is compared through a conversion to its underlying type.
+            var day = MemberEqualsToValueExpression.FromLinqExpression<Record, DayOfWeek>(x => x.Day == DayOfWeek.Friday, x => x.Day);
+            Assert.Equal(("Day", DayOfWeek.Friday), (day.MemberName, day.Value));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ namespace NationalInstruments.Skyline.DataStore.Tests
         public int Value { get; set; }
         public double Score { get; set; }
         public DateTime Time { get; set; }
+        public DayOfWeek Day { get; set; }
         public Dictionary<string, string> Tags { get; set; }
         public string Extra { get; set; }
     }

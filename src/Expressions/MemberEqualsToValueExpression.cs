@@ -30,13 +30,13 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
 
             var binaryExpression = bodyExpression as BinaryExpression;
 
-            var memberAccess = binaryExpression.Left as MemberExpression;
+            var memberAccess = RemoveConvert(binaryExpression.Left) as MemberExpression;
             var memberEqualTo = binaryExpression.Right;
 
             // The member may sit on either side, so x.A == 5 and 5 == x.A are both accepted.
             if (memberAccess == null)
             {
-                memberAccess = binaryExpression.Right as MemberExpression;
+                memberAccess = RemoveConvert(binaryExpression.Right) as MemberExpression;
                 memberEqualTo = binaryExpression.Left;
             }
 
@@ -67,6 +67,12 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             {
                 throw new NotSupportedException();
             }
+        }
+
+        private static Expression RemoveConvert(Expression expression)
+        {
+            // An enum member is compared through a conversion to its underlying type.
+            return expression.NodeType == ExpressionType.Convert ? (expression as UnaryExpression).Operand : expression;
         }
 
         private static MemberInfo GetMember(Expression memberExpression)

@@ -86,15 +86,23 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             if (NeedsPolicyChecks(node))
             {
                 var expressionToBePatched = ExpressionsToBePatched.Pop();
-                // A changed top means checks were added; the patched tree replaces the visited
-                // result, dropping any other rewrite of the children.
+                // A changed top means checks were added; they wrap the visited result, so checks
+                // added beneath it (e.g. in a nested lambda) are kept.
                 if (expressionToBePatched != node)
                 {
-                    return expressionToBePatched;
+                    return WrapVisitedResult(expressionToBePatched, node, result);
                 }
             }
 
             return result;
+        }
+
+        private static Expression WrapVisitedResult(Expression patched, Expression node, Expression result)
+        {
+            // The patched tree is a chain of AndAlso(check, ...) ending in the original node.
+            return patched == node
+                ? result
+                : Expression.AndAlso(((BinaryExpression)patched).Left, WrapVisitedResult(((BinaryExpression)patched).Right, node, result));
         }
 
         private bool NeedsPolicyChecks(Expression node)
@@ -145,8 +153,8 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
         private bool IsRootMemberExpression(MemberExpression node)
         {
             // Only direct properties of the lambda parameter are checked; nested paths like x.A.B
-            // are checked once, at x.A.
-            return node.Member.MemberType == MemberTypes.Property && node.Expression.NodeType == ExpressionType.Parameter && node.Expression == _lambdaParameterExpression;
+            // are checked once, at x.A, and static members have no owner to check.
+            return node.Member.MemberType == MemberTypes.Property && node.Expression?.NodeType == ExpressionType.Parameter && node.Expression == _lambdaParameterExpression;
         }
 
         /// <summary>

@@ -75,9 +75,9 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
         {
             if (IsGetItemMethodCall(node))
             {
-                // For indexer access the key text becomes the policy lookup name; ToString of a
-                // string constant includes its quotes.
-                _propertyAccess = node.Arguments[0].ToString();
+                // For indexer access the key text becomes the policy lookup name; a constant key is
+                // read by its value, so a string key has no quotes.
+                _propertyAccess = (node.Arguments[0] as ConstantExpression)?.Value?.ToString() ?? node.Arguments[0].ToString();
             }
 
             if (node.Object != null)
