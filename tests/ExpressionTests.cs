@@ -42,6 +42,19 @@ namespace NationalInstruments.Skyline.DataStore.Tests
         }
 
         [Fact]
+        public void ParsedLambdasAreCachedByConfigAndValues()
+        {
+            var byDefault = FilterExpressionParser.Parse<Record, bool>("Time < \"2020-06-01\"");
+            var utc = new FilterParser<Record>().Parse("Time < \"2020-06-01\"");
+            Assert.NotEqual(DateTimeKind.Utc, ((DateTime)((ConstantExpression)((BinaryExpression)byDefault.Body).Right).Value).Kind);
+            Assert.Equal(DateTimeKind.Utc, ((DateTime)((ConstantExpression)((BinaryExpression)utc.Body).Right).Value).Kind);
+
+            // Both lists print the same text, but each filter keeps its own values.
+            Assert.Equal(new[] { "1" }, Ids(FilterExpressionParser.Parse(typeof(Record), typeof(bool), "@0.Contains(Value)", new List<int> { 1 })));
+            Assert.Equal(new[] { "2" }, Ids(FilterExpressionParser.Parse(typeof(Record), typeof(bool), "@0.Contains(Value)", new List<int> { 2 })));
+        }
+
+        [Fact]
         public void SelectorParsersProjectTheNamedMembers()
         {
             var selector = new SelectorParser<Record>().Parse<string>("Name");

@@ -7,8 +7,8 @@ using Microsoft.Extensions.Caching.Memory;
 namespace NationalInstruments.Skyline.DataStore.Core
 {
     /// <summary>
-    /// Parses text into lambdas and caches them in one process-wide cache, keyed by filter text,
-    /// types and argument values.
+    /// Parses text into lambdas and caches them in one process-wide cache, keyed by parsing config,
+    /// filter text, types and argument values.
     /// </summary>
     public static class FilterExpressionParser
     {
@@ -40,9 +40,9 @@ namespace NationalInstruments.Skyline.DataStore.Core
             string filter,
             params object[] values)
         {
-            // The parsing config is not part of the key: the same text parsed under different
-            // configs shares one entry, and the first parse wins.
-            var cacheKey = GetCacheKey(filter, itType, resultType, values);
+            // The parsing config is part of the key, so the same text parsed under different
+            // configs gets an entry for each.
+            var cacheKey = GetCacheKey(parsingConfig, filter, itType, resultType, values);
             var lambdaExpression = _cache.Get<LambdaExpression>(cacheKey);
 
             if (lambdaExpression != null)
@@ -64,9 +64,9 @@ namespace NationalInstruments.Skyline.DataStore.Core
 
         public static Expression<Func<T, TResult>> Parse<T, TResult>(ParsingConfig parsingConfig, string filter)
         {
-            // A null values array adds an empty suffix, so these keys end in "_" and match the
-            // other overload called with no values.
-            var cacheKey = GetCacheKey(filter, typeof(T), typeof(TResult), null);
+            // A null values array adds no values, so these keys match the other overload called
+            // with no values.
+            var cacheKey = GetCacheKey(parsingConfig, filter, typeof(T), typeof(TResult), null);
             var lambdaExpression = _cache.Get<Expression<Func<T, TResult>>>(cacheKey);
 
             if (lambdaExpression != null)
@@ -83,20 +83,14 @@ namespace NationalInstruments.Skyline.DataStore.Core
         }
 
         /// <summary>
-        /// Values are joined using their ToString output, so different values that print the same
-        /// text share a key.
+        /// The values themselves are kept in the key and compared with Equals, so different values
+        /// that print the same text do not share a key.
         /// </summary>
-        private static string GetCacheKey(string filter, Type itType, Type resultType, object[] values)
+        private static object GetCacheKey(ParsingConfig parsingConfig, string filter, Type itType, Type resultType, object[] values)
         {
-            string valueString = null;
-            if (values != null)
-            {
-                valueString = string.Join(",", values);
-            }
-
-            // Example: filter "A > 1", types Foo and Boolean, values [2, 3] give "A >
-            // 1_Foo_System.Boolean_2,3".
-            return $"{filter}_{itType}_{resultType}_{valueString}";
+            // Example: filter "A > 1", types Foo and Boolean, values [2, 3] give
+            // (((config, "A > 1_Foo_System.Boolean"), 2), 3).
+            return (values ?? Array.Empty<object>()).Aggregate<object, object>((parsingConfig, $"{filter}_{itType}_{resultType}"), (key, value) => (key, value));
         }
     }
 }

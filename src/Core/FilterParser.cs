@@ -6,15 +6,16 @@ namespace NationalInstruments.Skyline.DataStore.Core
 {
     public class FilterParser<T> : IFilterParser<T>
     {
+        // DateTime literals in filters are read as UTC. The config is part of the cache key, so
+        // one config is kept for every parse to find the cached lambdas.
+        private static readonly ParsingConfig _config = new ParsingConfig
+        {
+            DateTimeIsParsedAsUTC = true
+        };
+
         public Expression<Func<T, bool>> Parse(string filter)
         {
-            // DateTime literals in filters are read as UTC. The config is not part of the cache
-            // key, so a parse of the same text with another config may be returned instead.
-            var config = new ParsingConfig
-            {
-                DateTimeIsParsedAsUTC = true
-            };
-            return FilterExpressionParser.Parse<T, bool>(config, filter);
+            return FilterExpressionParser.Parse<T, bool>(_config, filter);
         }
     }
 }

@@ -10,9 +10,9 @@ namespace NationalInstruments.Skyline.DataStore.Core
     {
         private IndexSpecification(IEnumerable<IndexKeySelector<T>> keySelectors, bool isUnique, string name)
         {
-            // Keeps the builder's own list, so changing the builder after Build also changes the
-            // built spec's selectors.
-            KeySelectors = keySelectors;
+            // Copies the builder's list, so changing the builder after Build leaves the built
+            // spec's selectors as they were.
+            KeySelectors = new List<IndexKeySelector<T>>(keySelectors);
             IsUnique = isUnique;
             Name = name;
         }

@@ -38,6 +38,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
         protected InvalidObjectIdException(SerializationInfo info, StreamingContext context) :
             base(info, context)
         {
+            ObjectId = info.GetString(nameof(ObjectId));
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -48,7 +49,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
             }
 
             base.GetObjectData(info, context);
-            // No deserializing constructor reads ObjectId back, so it is null after a round trip.
+            // The deserializing constructor reads ObjectId back.
             info.AddValue(nameof(ObjectId), ObjectId);
         }
 

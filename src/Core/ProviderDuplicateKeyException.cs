@@ -28,6 +28,8 @@ namespace NationalInstruments.Skyline.DataStore.Core
         protected ProviderDuplicateKeyException(SerializationInfo info, StreamingContext context) :
             base(info, context)
         {
+            ProcessedItems = (IEnumerable<T>)info.GetValue(nameof(ProcessedItems), typeof(IEnumerable<T>));
+            DuplicateItems = (IEnumerable<T>)info.GetValue(nameof(DuplicateItems), typeof(IEnumerable<T>));
         }
 
         public ProviderDuplicateKeyException(string message, IEnumerable<T> processedItems,
@@ -44,8 +46,8 @@ namespace NationalInstruments.Skyline.DataStore.Core
                 throw new ArgumentNullException(nameof(info));
             }
 
-            // The item sequences must be serializable, or this throws; they are also never read
-            // back on deserialization.
+            // The item sequences must be serializable, or this throws; the deserializing
+            // constructor reads them back.
             info.AddValue(nameof(ProcessedItems), ProcessedItems);
             info.AddValue(nameof(DuplicateItems), DuplicateItems);
 
