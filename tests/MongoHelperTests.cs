@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Attributes;
+using MongoDB.Bson.Serialization.Options;
 using MongoDB.Driver;
 using NationalInstruments.Skyline.DataStore.Core;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
@@ -116,6 +118,8 @@ namespace NationalInstruments.Skyline.DataStore.Tests
         {
             public string Id { get; set; }
             public Dictionary<string, int> Counts { get; set; }
+            [BsonDictionaryOptions(DictionaryRepresentation.ArrayOfArrays)]
+            public Dictionary<int, string> Labels { get; set; }
         }
 
         private class DictionaryKeysRegistrar : IBsonDataModelRegistrar
@@ -132,11 +136,13 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             var provider = _server.CreateProvider<KeyedRecord>(_collection, new DictionaryKeysRegistrar());
             var counts = new Dictionary<string, int> { ["a.b"] = 1, ["$c"] = 2, ["d"] = 3 };
 
-            await provider.Insert(new KeyedRecord { Id = "1", Counts = counts });
+            // A dictionary with keys of another type keeps the driver's own serializer.
+            await provider.Insert(new KeyedRecord { Id = "1", Counts = counts, Labels = new Dictionary<int, string> { [4] = "e" } });
 
             var stored = await _server.Collection<BsonDocument>(_collection).Find(FilterDefinition<BsonDocument>.Empty).SingleAsync();
             Assert.Equal(new[] { "a．b", "＄c", "d" }, stored["Counts"].AsBsonDocument.Names);
             Assert.Equal(counts, (await provider.GetAll()).Single().Counts);
+            Assert.Equal("e", (await provider.GetAll()).Single().Labels[4]);
         }
 
         [Fact]

@@ -211,6 +211,10 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             Assert.Equal(new BsonDocument("Name", 1), indexes["name"]["key"]);
             Assert.True(indexes["name"]["unique"].AsBoolean);
             await Assert.ThrowsAsync<ProviderDuplicateKeyException<Record>>(() => provider.Insert(New("5", "a", 5)));
+            // A unique index that the stored records already break is refused, not passed over.
+            var uniqueValue = new IndexSpecification<Record>.Builder().AddKeySelector(new IndexKeySelector<Record>(x => x.Score)).WithName("score").WithUnique(true).Build();
+            await Assert.ThrowsAsync<MongoCommandException>(() => provider.CreateOrUpdateIndexes(new[] { uniqueValue }));
+            Assert.False((await ListIndexes()).ContainsKey("score"));
             Assert.Throws<ArgumentException>(() => new IndexSpecification<Record>.Builder().Build());
         }
 

@@ -74,13 +74,17 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
       catch (MongoCommandException mongoCommandException)
       {
         // Only a conflicting definition under the same name is rebuilt by dropping and recreating
-        // it. Any other command error is swallowed, so the method returns without the index.
+        // it. Any other command error is thrown on to the caller.
         if (this.IsCommandExceptionForIndexConflict(mongoCommandException))
         {
           // The index is dropped and recreated by name, so the name in the options must match the
           // existing index for this to succeed.
           this.Collection.Indexes.DropOne(createIndexModel.Options.Name);
           this.Collection.Indexes.CreateOne(createIndexModel);
+        }
+        else
+        {
+          throw;
         }
       }
     }
@@ -411,8 +415,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         return await result.ToListAsync();
       }
 
-      // Unlike GetWorkerImpl, Skip is passed on unclamped here, so a negative value reaches the
-      // driver.
+      // Skip is passed on as it is; PaginationQuery already turns a negative skip into 0.
       result = result.Skip(paginationQuery.Skip);
 
       if (paginationQuery.Take > -1)

@@ -17,10 +17,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         /// <inheritdoc />
         public IBsonSerializer GetSerializer(Type type)
         {
-            // Any type implementing a generic IDictionary gets this serializer, whatever its key
-            // type.
+            // Any type implementing a generic IDictionary with string keys gets this serializer;
+            // other key types are left to the next provider.
             var dictionaryInterface = type.GetInterfaces()
-                .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IDictionary<,>))
+                .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IDictionary<,>) && i.GetGenericArguments()[0] == typeof(string))
                 .FirstOrDefault();
             if (dictionaryInterface != null)
             {
