@@ -244,10 +244,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
       {
         // A negative Skip is clamped to zero, and a Take of -1 or lower means no limit. Example:
         // Skip = -5, Take = -1 returns every match.
-        var skip = Math.Max(0, pagination.Skip);
+        var skip = Math.Max(PaginationQuery.DefaultSkip, pagination.Skip);
         result = result.Skip(skip);
 
-        if (pagination.Take > -1)
+        if (pagination.Take > PaginationQuery.DefaultTake)
         {
           result = result.Take(pagination.Take);
         }
@@ -418,7 +418,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
       // Skip is passed on as it is; PaginationQuery already turns a negative skip into 0.
       result = result.Skip(paginationQuery.Skip);
 
-      if (paginationQuery.Take > -1)
+      if (paginationQuery.Take > PaginationQuery.DefaultTake)
       {
         result = result.Take(paginationQuery.Take);
       }

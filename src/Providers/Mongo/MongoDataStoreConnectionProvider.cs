@@ -23,7 +23,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         {
             // An absent setting yields an empty connection string rather than null, so
             // ConnectionSettings always receives a non-null value.
-            var connectionString = _serviceSettings.GetSettingOrDefault("Mongo.CustomConnectionString", string.Empty);
+            var connectionString = _serviceSettings.GetSettingOrDefault(SettingsConstants.MongoCustomConnectionString, string.Empty);
             return new ConnectionSettings(connectionString);
         }
     }
