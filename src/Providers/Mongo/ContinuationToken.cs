@@ -67,12 +67,12 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
             // The tiebreaker is always compared ascending, even when the main field is sorted
             // descending.
-            var isNullOrValue = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
-            var encodedValue = Iso8601StringToDateTime(segments.Item1);
-            var nonNullOrValue = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, encodedValue)
-                                          : Builders<TDoc>.Filter.Gt(fieldSelector, encodedValue);
-            var isValueAndNullOrValue = Builders<TDoc>.Filter.Eq(fieldSelector, encodedValue) & isNullOrValue;
-            return nonNullOrValue | isValueAndNullOrValue;
+            var tiebreakerFilter = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
+            var decodedValue = Iso8601StringToDateTime(segments.Item1);
+            var beyondValueFilter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, decodedValue)
+                                          : Builders<TDoc>.Filter.Gt(fieldSelector, decodedValue);
+            var sameValueFilter = Builders<TDoc>.Filter.Eq(fieldSelector, decodedValue) & tiebreakerFilter;
+            return beyondValueFilter | sameValueFilter;
         }
 
         public static FilterDefinition<TDoc> DecodeToken<TDoc>(string token, Expression<Func<TDoc, double>> fieldSelector, Expression<Func<TDoc, string>> tiebreakerSelector, bool descending = false)
@@ -83,37 +83,37 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 throw new ArgumentException("Invalid continuation token.", nameof(token));
             }
 
-            var isNullOrValue = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
+            var tiebreakerFilter = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
             // Parsed with the current culture, the same culture double.ToString used when the
             // token was built; a token built under a different culture may not parse.
-            var encodedValue = double.Parse(segments.Item1);
-            var nonNullOrValue = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, encodedValue)
-                                          : Builders<TDoc>.Filter.Gt(fieldSelector, encodedValue);
-            var isValueAndNullOrValue = Builders<TDoc>.Filter.Eq(fieldSelector, encodedValue) & isNullOrValue;
-            return nonNullOrValue | isValueAndNullOrValue;
+            var decodedValue = double.Parse(segments.Item1);
+            var beyondValueFilter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, decodedValue)
+                                          : Builders<TDoc>.Filter.Gt(fieldSelector, decodedValue);
+            var sameValueFilter = Builders<TDoc>.Filter.Eq(fieldSelector, decodedValue) & tiebreakerFilter;
+            return beyondValueFilter | sameValueFilter;
         }
 
         public static FilterDefinition<TDoc> DecodeToken<TDoc>(string token, Expression<Func<TDoc, string>> fieldSelector, Expression<Func<TDoc, string>> tiebreakerSelector, bool descending = false)
         {
             var segments = GetSegments(token);
-            var isNullOrValue = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
-            FilterDefinition<TDoc>? nonNullOrValue = null;
+            var tiebreakerFilter = Builders<TDoc>.Filter.Gt(tiebreakerSelector, segments.Item2);
+            FilterDefinition<TDoc>? beyondValueFilter = null;
             // An empty value segment means the previous page ended on a null field. Ascending
             // order places nulls first, so every non-null follows; descending order places them
             // last, so only later nulls remain.
             if (string.IsNullOrEmpty(segments.Item1))
             {
-                return descending ? Builders<TDoc>.Filter.Eq(fieldSelector, default(string)) & isNullOrValue
-                                  : Builders<TDoc>.Filter.Ne(fieldSelector, default(string)) | Builders<TDoc>.Filter.Eq(fieldSelector, default(string)) & isNullOrValue;
+                return descending ? Builders<TDoc>.Filter.Eq(fieldSelector, default(string)) & tiebreakerFilter
+                                  : Builders<TDoc>.Filter.Ne(fieldSelector, default(string)) | Builders<TDoc>.Filter.Eq(fieldSelector, default(string)) & tiebreakerFilter;
             }
             else
             {
-                var encodedValue = segments.Item1;
+                var decodedValue = segments.Item1;
                 // Descending order places nulls last, so they follow every non-null value.
-                nonNullOrValue = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, encodedValue) | Builders<TDoc>.Filter.Eq(fieldSelector, default(string))
-                                          : Builders<TDoc>.Filter.Gt(fieldSelector, encodedValue);
-                var isValueAndNullOrValue = Builders<TDoc>.Filter.Eq(fieldSelector, encodedValue) & isNullOrValue;
-                return nonNullOrValue | isValueAndNullOrValue;
+                beyondValueFilter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, decodedValue) | Builders<TDoc>.Filter.Eq(fieldSelector, default(string))
+                                          : Builders<TDoc>.Filter.Gt(fieldSelector, decodedValue);
+                var sameValueFilter = Builders<TDoc>.Filter.Eq(fieldSelector, decodedValue) & tiebreakerFilter;
+                return beyondValueFilter | sameValueFilter;
             }
         }
 

@@ -19,7 +19,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             _databaseName = connectionSettings.Database;
         }
 
-        private MongoCredential DatabaseSettings => _clientSettings.Credential;
+        private MongoCredential Credential => _clientSettings.Credential;
         public IMongoDatabase Database
         {
             get

@@ -24,14 +24,14 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 .FirstOrDefault();
             if (dictionaryInterface != null)
             {
-                var cType = typeof(DictionaryInterfaceImplementerSerializer<,,>);
+                var serializerTypeDefinition = typeof(DictionaryInterfaceImplementerSerializer<,,>);
                 // The serializer is closed over the concrete type plus its key and value types so
                 // deserialization rebuilds the same dictionary class.
-                var castType = cType.MakeGenericType(new[]
+                var serializerType = serializerTypeDefinition.MakeGenericType(new[]
                     { type, dictionaryInterface.GetGenericArguments()[0], dictionaryInterface.GetGenericArguments()[1] });
                 // dynamic is needed because WithKeySerializer is only reachable on the closed
                 // generic type chosen at run time.
-                dynamic serializer = Activator.CreateInstance(castType);
+                dynamic serializer = Activator.CreateInstance(serializerType);
                 return serializer.WithKeySerializer(new HandleDollarsAndDotsStringSerializer());
             }
 
