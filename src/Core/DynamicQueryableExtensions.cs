@@ -102,7 +102,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
                 lambdaExpression = (Expression<Func<T, bool>>)filterExpressionTransform(lambdaExpression);
             }
 
-            return System.Linq.Dynamic.Core.DynamicQueryableExtensions.Where(source, (LambdaExpression)lambdaExpression);
+            return System.Linq.Dynamic.Core.DynamicQueryableExtensions.Where(source, lambdaExpression);
         }
 
         /// <summary>Constructs an expression tree from the specified predicate expression, and passes it to the query provider for execution.</summary>
