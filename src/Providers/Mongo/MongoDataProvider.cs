@@ -140,20 +140,20 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         }
         catch (MongoBulkWriteException e)
         {
-          var duplicateKeyException = e.WriteErrors.FirstOrDefault(t => t.Category == ServerErrorCategory.DuplicateKey);
+          var duplicateKeyError = e.WriteErrors.FirstOrDefault(t => t.Category == ServerErrorCategory.DuplicateKey);
 
-          if (duplicateKeyException != null)
+          if (duplicateKeyError != null)
           {
             // WriteError.Index is relative to this pass's list, not the original input. Example:
             // 10 items, duplicate at index 3: items 0-2 count as processed, item 3 as duplicate,
             // and the next pass starts with the former item 4.
-            var duplicateItem = unprocessedItems.ElementAt(duplicateKeyException.Index);
+            var duplicateItem = unprocessedItems.ElementAt(duplicateKeyError.Index);
             duplicateItems.Add(duplicateItem);
-            var processedItemsInIteration = unprocessedItems.Take(duplicateKeyException.Index);
+            var processedItemsInIteration = unprocessedItems.Take(duplicateKeyError.Index);
             processedItems.AddRange(processedItemsInIteration);
             // Removing Index + 1 items drops the written prefix and the duplicate itself, so the
             // list always shrinks and the loop cannot spin on the same item.
-            unprocessedItems.RemoveRange(0, duplicateKeyException.Index + 1);
+            unprocessedItems.RemoveRange(0, duplicateKeyError.Index + 1);
           }
           else
           {
